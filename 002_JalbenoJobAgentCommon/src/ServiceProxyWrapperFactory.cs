@@ -15,6 +15,14 @@ namespace Jalbeno.JobAgent.Common
         private readonly object m_wcfMessageEncodingLock;
         private readonly ILog m_logger;
         private readonly JalbenoDataServiceOptions m_options;
+
+        public ServiceProxyWrapperFactory(string serviceLocation)
+        {
+            m_serviceLocation = serviceLocation;
+            m_wcfMessageEncodingLock = new object();
+            m_logger = LogManager.GetLogger<ServiceProxyWrapperFactory>();
+            m_options = new JalbenoDataServiceOptions();
+        }
         
         private WSMessageEncoding? WcfMessageEncoding
         {

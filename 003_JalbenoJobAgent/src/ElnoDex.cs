@@ -21,7 +21,7 @@ namespace Jalbeno.JobAgent
     /// Topshelf calls Start, Stop, Pause and Continue; each returns true to report success, and
     /// Start rethrows scheduler or host failures so the start fails.
     /// </summary>
-    public class JobAgentService : ServiceControl
+    public class JobAgentService : ServiceControl, ServiceSuspend
     {
         private IScheduler m_scheduler;
         private ServiceHost m_serviceHost;
@@ -113,7 +113,9 @@ namespace Jalbeno.JobAgent
                 .Build();
 
             // A second Start schedules the same job key "NotifyJobServiceToRescheduleAllJobs" in
-            // group "Internal" again; Quartz rejects a duplicate key with an exception.
+            // group "Internal" again; the job left by an earlier Start is deleted first, since
+            // Quartz rejects a duplicate key.
+            m_scheduler.DeleteJob(notifyJob.Key);
             m_scheduler.ScheduleJob(notifyJob, notifyTrigger);
         }
 
@@ -132,7 +134,7 @@ namespace Jalbeno.JobAgent
             m_log.Debug("Starting Service on " + uri + " ...");
 
             // Create the ServiceHost
-            ServiceHost serviceHost = new ServiceHost(new SchedulerService(scheduler, agentJobs), new Uri(uri.ToString()));
+            ServiceHost serviceHost = new ServiceHost(new SchedulerService.Implementations.SchedulerService(scheduler, agentJobs), new Uri(uri.ToString()));
 
             // Add Metadata behavior
             ServiceMetadataBehavior behavior = new ServiceMetadataBehavior();
@@ -143,7 +145,9 @@ namespace Jalbeno.JobAgent
             serviceHost.AddServiceEndpoint(typeof(ISchedulerService), netTcpBinding, uri.ToString());
 
             // Add a MetaData Exchange Endpoint
-            serviceHost.AddServiceEndpoint(typeof(IMetadataExchange), MetadataExchangeBindings.CreateMexTcpBinding(), "mex");
+            // On the next port: under Mono a net.tcp endpoint cannot share the port of another one.
+            UriBuilder mexUri = new UriBuilder(uri.Uri) { Port = uri.Port + 1, Path = uri.Path + "/mex" };
+            serviceHost.AddServiceEndpoint(typeof(IMetadataExchange), MetadataExchangeBindings.CreateMexTcpBinding(), mexUri.Uri);
 
             return serviceHost;
         }
@@ -248,6 +252,8 @@ namespace Jalbeno.JobAgent
                 x.RunAsLocalService();
 
                 x.StartAutomatically();
+
+                x.EnablePauseAndContinue();
 
                 x.EnableServiceRecovery(rc =>
                 {
