@@ -27,8 +27,8 @@ namespace Jalbeno.JobAgent.Tests
 
             // JobService down: the job fires, fails and keeps its trigger.
             Assert.True(service.Start(null));
-            WaitFor(() => scheduler.GetTriggersOfJob(notifyJob).Any(t => t.GetPreviousFireTimeUtc() != null));
-            Thread.Sleep(500);
+            WaitFor(() => scheduler.GetTriggersOfJob(notifyJob).Any(t => t.GetPreviousFireTimeUtc() != null)
+                && scheduler.GetCurrentlyExecutingJobs().Count == 0);
             Assert.True(scheduler.CheckExists(notifyJob));
             Assert.True(service.Stop(null));
 
