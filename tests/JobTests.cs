@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
 using Jalbeno.JobAgent.ExchangeCalendarSynchronisationJob.Settings;
 using Jalbeno.JobAgent.Jobs;
 using Jalbeno.WCF.AppointmentService.Contracts.DataContracts;
@@ -70,6 +73,14 @@ namespace Jalbeno.JobAgent.Tests
                 job.Execute(context);
                 Assert.Equal(new[] { "Early", "Late" }, Subjects(anna.EmailAddress));
 
+                // The job's certificate check refuses a self-signed certificate and a name mismatch.
+                var check = ServicePointManager.ServerCertificateValidationCallback;
+                var selfSigned = new X509Certificate2(Convert.FromBase64String(SelfSignedCertificate));
+                var chain = new X509Chain();
+                chain.Build(selfSigned);
+                Assert.False(check(null, selfSigned, chain, SslPolicyErrors.RemoteCertificateChainErrors));
+                Assert.False(check(null, selfSigned, null, SslPolicyErrors.RemoteCertificateChainErrors | SslPolicyErrors.RemoteCertificateNameMismatch));
+
                 backEnd.Appointments[anna] = new List<AppointmentData> { Duty(1, "Early, moved") };
                 job.Execute(context);
                 Assert.Equal(new[] { "Early, moved" }, Subjects(anna.EmailAddress));
@@ -79,6 +90,8 @@ namespace Jalbeno.JobAgent.Tests
             context.DataMap["AppointmentServiceAddress"] = "";
             job.Execute(context);
         }
+
+        private const string SelfSignedCertificate = "MIIBJjCB0QIUWNKFzCUsI5Ol5nhLeBVIHpk69R0wDQYJKoZIhvcNAQELBQAwFDESMBAGA1UEAwwJbG9jYWxob3N0MCAXDTI2MTIyNDIxMzMzMloYDzIxMjYxMTMwMjEzMzMyWjAUMRIwEAYDVQQDDAlsb2NhbGhvc3QwXDANBgkqhkiG9w0BAQEFAANLADBIAkEA1sVa7cID9a5TuyU/2Z7QBSa0Q8iygJIOupq5g9PnVLsGc15amKIFvCiUcF9YHTHG3KaKaM5xgiw90PvxduYBzwIDAQABMA0GCSqGSIb3DQEBCwUAA0EAlKpFc+WJfTJ1D5cLOxiWrB2nZrJjBkY+Ziu6Zsi740FHZ/8swZDyrWxQ8PiUh2L75Gdx013RL0avUgme1Kfm9Q==";
 
         private static AppointmentData Duty(int id, string subject)
         {

@@ -207,32 +207,24 @@ namespace Jalbeno.JobAgent.ExchangeCalendarSynchronisationJob
 				return true;
 			}
 
-			// If there are errors in the certificate chain, look at each error to determine the cause.
-			if ((sslPolicyErrors & System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors) != 0)
+			// If the only errors are in the certificate chain, look at each error to determine the cause.
+			if (sslPolicyErrors == System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors)
 			{
 				if ((chain != null && chain.ChainStatus != null))
 				{
 					foreach (var t in chain.ChainStatus)
 					{
-						if ((certificate.Subject == certificate.Issuer) &&
-								(t.Status == System.Security.Cryptography.X509Certificates.X509ChainStatusFlags.UntrustedRoot))
-						{
-							// Self-signed certificates with an untrusted root are valid.
-							continue;
-						}
-
 						if (t.Status != System.Security.Cryptography.X509Certificates.X509ChainStatusFlags.NoError)
 						{
-							// If there are any other errors in the certificate chain, the certificate is invalid,
+							// If there are any errors in the certificate chain, the certificate is invalid,
 							// so the method returns false.
 							return false;
 						}
 					}
 				}
 
-				// When processing reaches this line, the only errors in the certificate chain are 
-				// untrusted root errors for self-signed certificates. These certificates are valid
-				// for default Exchange server installations, so return true.
+				// When processing reaches this line, no element of the certificate chain has an error,
+				// so return true. A self-signed Exchange certificate has to be trusted on this machine.
 				return true;
 			}
 
