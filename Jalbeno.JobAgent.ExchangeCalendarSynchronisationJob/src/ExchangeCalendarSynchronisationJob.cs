@@ -65,7 +65,7 @@ namespace Jalbeno.JobAgent.ExchangeCalendarSynchronisationJob
 			period.End = period.Start.AddDays(m_jobConfiguration.SynchronisationRangeLength - 1);
 
 			int[] departmentIds;
-			var departmentsIdsString = (string)executionContext.DataMap.GetOrDefault("RunSettings.DepartmentIds", (object)null);
+			var departmentsIdsString = (string)executionContext.DataMap.GetOrDefault("RunSettings.DepartmentIds", null);
 			if (!string.IsNullOrEmpty(departmentsIdsString))
 				departmentIds = departmentsIdsString.Split(',').Select(int.Parse).ToArray();
 			else
@@ -210,7 +210,7 @@ namespace Jalbeno.JobAgent.ExchangeCalendarSynchronisationJob
 			// If the only errors are in the certificate chain, look at each error to determine the cause.
 			if (sslPolicyErrors == System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors)
 			{
-				if ((chain != null && chain.ChainStatus != null))
+				if (chain != null && chain.ChainStatus != null)
 				{
 					foreach (var t in chain.ChainStatus)
 					{

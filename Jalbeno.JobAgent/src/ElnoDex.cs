@@ -202,7 +202,7 @@ namespace Jalbeno.JobAgent
             // logging this warning every interval.
             if (string.IsNullOrEmpty(jobServiceAddress))
             {
-                log.WarnFormat($"JobServiceAddress not configured.");
+                log.WarnFormat("JobServiceAddress not configured.");
                 return;
             }
 
@@ -226,7 +226,7 @@ namespace Jalbeno.JobAgent
                 // The next fire time is null once the trigger has no further firings, in which
                 // case the message omits the retry time.
                 string retryAt = context.Trigger.GetNextFireTimeUtc()?.DateTime.ToLocalTime().ToString("G");
-                string errormsg = $"Notifying JobService failed.";
+                string errormsg = "Notifying JobService failed.";
                 if (!string.IsNullOrEmpty(retryAt))
                     errormsg += $" Retry at {retryAt}.";
 
